@@ -72,7 +72,7 @@ namespace GTA.Native
                 Hash.IS_PLAYER_BEING_ARRESTED => Host.Arrested,
                 // Fading through the tick the duration ends on: the fade moves on only after the scripts have run.
                 Hash.IS_SCREEN_FADING_OUT => Host.Time <= Host.FadeOutEnd,
-                Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY => Host.AimedAt != 0 && (int)arguments[1].Value == Host.AimedAt,
+                Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY => (int)arguments[1].Value == Host.AimedAt,
                 _ => null
             };
             return answer is T value ? value : default;
