@@ -20,11 +20,16 @@ public class JailSystemTests
         Host.Start(typeof(JailSystem).Assembly);
     }
 
-    // Arrested at this Y; returns on the tick the 300 s sentence starts.
-    private static void Jail(float y = 3000f)
+    private static void Arrest(float y = 3000f)
     {
         Player.Position = new Vector3(0f, y, 30f);
         Host.Arrested = true;
+    }
+
+    // Arrested at this Y; returns on the tick the 300 s sentence starts.
+    private static void Jail(float y = 3000f)
+    {
+        Arrest(y);
         Host.Wait(35400);
         Host.Log.Clear();
     }
@@ -45,8 +50,7 @@ public class JailSystemTests
     [Fact]
     public void ArrestTakesThePlayerToTheStationCellWithTwoOfItsCops()
     {
-        Player.Position = new Vector3(0f, 3000f, 30f);
-        Host.Arrested = true;
+        Arrest();
         Host.Wait(8100);
         Assert.Empty(Host.Peds);
         Host.Wait(100);
@@ -77,7 +81,7 @@ public class JailSystemTests
     [Fact]
     public void FadeOutIsIssuedOnceFromAboutFiveSeconds()
     {
-        Host.Arrested = true;
+        Arrest();
         Host.Wait(5100);
         Assert.DoesNotContain("DO_SCREEN_FADE_OUT(3000)", Host.Log);
         Host.Wait(3100);
@@ -97,8 +101,7 @@ public class JailSystemTests
     [Fact]
     public void CopsBeatThePlayerFor20SecondsThenWalkOutAndLeaveHimOnTheGround()
     {
-        Player.Position = new Vector3(0f, 3000f, 30f);
-        Host.Arrested = true;
+        Arrest();
         Host.Wait(28200);
         Assert.All(Host.Peds, p => Assert.Equal("Combat Ped 1", p.LastTask));
         Assert.Contains("DISABLE_ALL_CONTROL_ACTIONS(0)", Host.Log);
@@ -117,7 +120,7 @@ public class JailSystemTests
     [Fact]
     public void HealthIsHeldAt150DuringTheBeating()
     {
-        Host.Arrested = true;
+        Arrest();
         Host.Wait(9000);
         Player.Health = 100;
         Host.Wait(100);
