@@ -160,8 +160,8 @@ public class JailSystem : Script
     private void HandleParkingLotScenario(Ped player)
     {
         // The scenario runs only while the counter is even. Each death and each jail release adds
-        // one, so every such event switches the encounter on or off.
-        if (_respawnCounter % 2 != 0) return;
+        // one, so every such event switches the encounter on or off; one already running plays out.
+        if (_respawnCounter % 2 != 0 && !_beatingActive) return;
 
         float distToEvent = player.Position.DistanceTo(_parkingLotLoc);
 
@@ -171,9 +171,13 @@ public class JailSystem : Script
             _scenarioTriggered = true;
             _beatingActive = true;
             _playerDetected = false;
-            // The encounter lasts 60 s. The cleanup clears _scenarioTriggered, so it can spawn
-            // again on a later approach within 50 m.
+            // The encounter lasts 60 s. Once it is over, going 50 m away clears _scenarioTriggered,
+            // so it can spawn again on a later approach.
             _scenarioEndTime = Game.GameTime + 60000;
+        }
+        else if (Game.GameTime >= _scenarioEndTime && distToEvent >= 50.0f)
+        {
+            _scenarioTriggered = false;
         }
 
         if (_beatingActive)
@@ -221,7 +225,7 @@ public class JailSystem : Script
                 {
                     foreach (var cop in cops)
                     {
-                        if (cop != null && cop.Exists() && cop.TaskSequenceProgress == -1)
+                        if (cop != null && cop.Exists() && !cop.IsInCombatAgainst(_scenCiv))
                         {
                             cop.Task.Combat(_scenCiv, TaskCombatFlags.None, TaskThreatResponseFlags.CanFightArmedPedsWhenNotArmed);
                         }
@@ -269,7 +273,6 @@ public class JailSystem : Script
     private void CleanupScenario()
     {
         _beatingActive = false;
-        _scenarioTriggered = false;
         _playerDetected = false;
 
         Ped[] allPeds = new Ped[] { _scenCop1, _scenCop2, _scenCop3, _scenCiv };
@@ -372,11 +375,15 @@ public class JailSystem : Script
     private void SafeTeleport(Ped ped, Vector3 pos, float h)
     {
         ped.IsPositionFrozen = true;
-        // The ped is lifted 0.5 m and frozen while moved so it does not drop through unloaded
-        // floor collision.
+        // The ped is lifted 0.5 m and stays frozen until the floor's collision has loaded, so it
+        // does not drop through it.
         ped.Position = pos + new Vector3(0, 0, 0.5f);
         ped.Heading = h;
         Function.Call(Hash.REQUEST_COLLISION_AT_COORD, (InputArgument)pos.X, (InputArgument)pos.Y, (InputArgument)pos.Z);
+        while (!Function.Call<bool>(Hash.HAS_COLLISION_LOADED_AROUND_ENTITY, (InputArgument)ped))
+        {
+            Script.Wait(0);
+        }
         ped.IsPositionFrozen = false;
         ped.Task.ClearAllImmediately();
     }
@@ -404,11 +411,12 @@ public class JailSystem : Script
     private void HandleBeatdownLogic()
     {
         DisableCharacterMovementOnly();
-        if (_cop1 != null && _cop1.Exists() && _cop1.TaskSequenceProgress == -1)
+        // Combat goes only to a cop not already fighting the player, so the attack is not restarted.
+        if (_cop1 != null && _cop1.Exists() && !_cop1.IsInCombatAgainst(Game.Player.Character))
         {
             _cop1.Task.Combat(Game.Player.Character, TaskCombatFlags.None, TaskThreatResponseFlags.CanFightArmedPedsWhenNotArmed);
         }
-        if (_cop2 != null && _cop2.Exists() && _cop2.TaskSequenceProgress == -1)
+        if (_cop2 != null && _cop2.Exists() && !_cop2.IsInCombatAgainst(Game.Player.Character))
         {
             _cop2.Task.Combat(Game.Player.Character, TaskCombatFlags.None, TaskThreatResponseFlags.CanFightArmedPedsWhenNotArmed);
         }

@@ -21,6 +21,7 @@ namespace GTA
         public static bool Arrested;
         public static Control? JustPressed;
         internal static int FadeOutEnd;
+        internal static int CollisionRequested;
 
         public static void Start(Assembly assembly)
         {
@@ -57,7 +58,7 @@ namespace GTA
             Peds.Clear();
             _scripts.Clear();
             Player = new Player();
-            Time = AimedAt = FadeOutEnd = 0;
+            Time = AimedAt = FadeOutEnd = CollisionRequested = 0;
             Arrested = false;
             JustPressed = null;
         }

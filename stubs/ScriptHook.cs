@@ -37,7 +37,7 @@ namespace GTA.Native
         SET_POLICE_IGNORE_PLAYER = 1, IS_PLAYER_BEING_ARRESTED, IS_SCREEN_FADING_OUT, DO_SCREEN_FADE_OUT,
         DO_SCREEN_FADE_IN, IS_PLAYER_FREE_AIMING_AT_ENTITY, REMOVE_ALL_PED_WEAPONS, BEGIN_TEXT_COMMAND_DISPLAY_HELP,
         ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, END_TEXT_COMMAND_DISPLAY_HELP, REQUEST_COLLISION_AT_COORD,
-        TASK_FOLLOW_NAV_MESH_TO_COORD, DISABLE_ALL_CONTROL_ACTIONS, ENABLE_CONTROL_ACTION
+        TASK_FOLLOW_NAV_MESH_TO_COORD, DISABLE_ALL_CONTROL_ACTIONS, ENABLE_CONTROL_ACTION, HAS_COLLISION_LOADED_AROUND_ENTITY
     }
 
     public class InputArgument
@@ -67,12 +67,18 @@ namespace GTA.Native
             {
                 Host.FadeOutEnd = Host.Time + (int)arguments[0].Value;
             }
+            if (hash == Hash.REQUEST_COLLISION_AT_COORD)
+            {
+                Host.CollisionRequested = Host.Time;
+            }
             object answer = hash switch
             {
                 Hash.IS_PLAYER_BEING_ARRESTED => Host.Arrested,
                 // Fading through the tick the duration ends on: the fade moves on only after the scripts have run.
                 Hash.IS_SCREEN_FADING_OUT => Host.Time <= Host.FadeOutEnd,
                 Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY => (int)arguments[1].Value == Host.AimedAt,
+                // Requested collision loads on a later frame.
+                Hash.HAS_COLLISION_LOADED_AROUND_ENTITY => Host.Time > Host.CollisionRequested,
                 _ => null
             };
             return answer is T value ? value : default;
@@ -93,6 +99,9 @@ namespace GTA
         public event EventHandler Tick;
 
         internal void RaiseTick() => Tick?.Invoke(this, EventArgs.Empty);
+
+        // The script pauses while the game runs on: game time moves on by ms, 1 at least, with no Tick raised.
+        public static void Wait(int ms) => Host.Time += System.Math.Max(ms, 1);
     }
 
     public static class Game
@@ -161,7 +170,6 @@ namespace GTA
         public bool IsPositionFrozen { get; set; }
         public TaskInvoker Task { get; }
         public WeaponCollection Weapons { get; }
-        public int TaskSequenceProgress => -1;
         public string LastTask;
         public bool Released;
         public Ped DamagedBy;
@@ -176,6 +184,7 @@ namespace GTA
 
         public bool Exists() => true;
         public bool HasBeenDamagedBy(Ped ped) => DamagedBy == ped;
+        public bool IsInCombatAgainst(Ped target) => LastTask == "Combat " + target;
 
         public void MarkAsNoLongerNeeded()
         {

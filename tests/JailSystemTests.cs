@@ -55,6 +55,7 @@ public class JailSystemTests
         Assert.Empty(Host.Peds);
         Host.Wait(100);
         Assert.Contains("REMOVE_ALL_PED_WEAPONS(Ped 1, true)", Host.Log);
+        Assert.Contains("HAS_COLLISION_LOADED_AROUND_ENTITY(Ped 1)", Host.Log);
         Assert.Equal("(1853.5, 3687.5, 34.8)", Player.Position.ToString());
         Assert.Equal(180f, Player.Heading);
         Assert.Equal(2, Host.Peds.Count);
@@ -104,6 +105,7 @@ public class JailSystemTests
         Arrest();
         Host.Wait(28200);
         Assert.All(Host.Peds, p => Assert.Equal("Combat Ped 1", p.LastTask));
+        Assert.Single(Host.Log, "Ped 2.Task.Combat(Ped 1)");
         Assert.Contains("DISABLE_ALL_CONTROL_ACTIONS(0)", Host.Log);
         Assert.DoesNotContain(Host.Peds, p => p.Released);
         Host.Wait(100);
@@ -201,6 +203,7 @@ public class JailSystemTests
         });
         Player.Position = default;
         Host.Wait(59900);
+        Assert.Single(Host.Log, "Ped 3.Task.Combat(Ped 2)");
         Assert.DoesNotContain(Host.Peds, p => p.Released);
         Host.Wait(100);
         Assert.All(Host.Peds, p => Assert.True(p.Released && !p.IsPersistent && p.LastTask == "ClearAll"));
