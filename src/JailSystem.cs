@@ -293,7 +293,7 @@ public class JailSystem : Script
     {
         var player = Game.Player.Character;
         // Weapons are removed before the teleport so the player arrives in the cell unarmed.
-        Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, (InputArgument)player, (InputArgument)true);
+        Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, player, true);
 
         GTA.Model pedModel = new GTA.Model(_activeJail.CopModel);
         pedModel.Request(1000);
@@ -322,8 +322,8 @@ public class JailSystem : Script
         int seconds = (remainingMs / 1000) % 60;
         string timeStr = $"{minutes:D2}:{seconds:D2}";
 
-        Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP, (InputArgument)"STRING");
-        Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, (InputArgument)($"Facility: ~b~{_activeJail.Name}~s~\nSentence: ~y~{timeStr}~s~ | ~INPUT_CONTEXT~ to Bail ($500)"));
+        Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP, "STRING");
+        Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, $"Facility: ~b~{_activeJail.Name}~s~\nSentence: ~y~{timeStr}~s~ | ~INPUT_CONTEXT~ to Bail ($500)");
         Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_HELP, 0, false, false, -1);
 
         DisableCharacterMovementOnly();
@@ -361,7 +361,7 @@ public class JailSystem : Script
                 p.Task.ClearAllImmediately();
                 p.BlockPermanentEvents = false;
                 p.IsPersistent = false;
-                Function.Call((Hash)0xBB03C38DD3FB7FFD, (InputArgument)p.Handle, (InputArgument)true);
+                Function.Call((Hash)0xBB03C38DD3FB7FFD, p.Handle, true);
                 p.Weapons.Give(WeaponHash.CombatPistol, 500, false, true);
             }
         }
@@ -379,8 +379,8 @@ public class JailSystem : Script
         // does not drop through it.
         ped.Position = pos + new Vector3(0, 0, 0.5f);
         ped.Heading = h;
-        Function.Call(Hash.REQUEST_COLLISION_AT_COORD, (InputArgument)pos.X, (InputArgument)pos.Y, (InputArgument)pos.Z);
-        while (!Function.Call<bool>(Hash.HAS_COLLISION_LOADED_AROUND_ENTITY, (InputArgument)ped))
+        Function.Call(Hash.REQUEST_COLLISION_AT_COORD, pos.X, pos.Y, pos.Z);
+        while (!Function.Call<bool>(Hash.HAS_COLLISION_LOADED_AROUND_ENTITY, ped))
         {
             Script.Wait(0);
         }
@@ -396,11 +396,11 @@ public class JailSystem : Script
             {
                 p.Task.ClearAllImmediately();
                 Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD,
-                    (InputArgument)p.Handle,
-                    (InputArgument)_activeJail.CopExitPos.X,
-                    (InputArgument)_activeJail.CopExitPos.Y,
-                    (InputArgument)_activeJail.CopExitPos.Z,
-                    (InputArgument)1.0f, (InputArgument)(-1), (InputArgument)1.0f, (InputArgument)true, (InputArgument)0.0f);
+                    p.Handle,
+                    _activeJail.CopExitPos.X,
+                    _activeJail.CopExitPos.Y,
+                    _activeJail.CopExitPos.Z,
+                    1.0f, -1, 1.0f, true, 0.0f);
                 // The peds are released only after the walk order is issued, so the engine can
                 // remove them once they leave.
                 p.MarkAsNoLongerNeeded();
@@ -431,9 +431,9 @@ public class JailSystem : Script
     private void DisableCharacterMovementOnly()
     {
         // All actions on control group 0 are blocked, then only controls 1 and 2 are allowed back.
-        Function.Call(Hash.DISABLE_ALL_CONTROL_ACTIONS, (InputArgument)0);
-        Function.Call(Hash.ENABLE_CONTROL_ACTION, (InputArgument)0, (InputArgument)1, (InputArgument)true);
-        Function.Call(Hash.ENABLE_CONTROL_ACTION, (InputArgument)0, (InputArgument)2, (InputArgument)true);
+        Function.Call(Hash.DISABLE_ALL_CONTROL_ACTIONS, 0);
+        Function.Call(Hash.ENABLE_CONTROL_ACTION, 0, 1, true);
+        Function.Call(Hash.ENABLE_CONTROL_ACTION, 0, 2, true);
     }
 
     private enum JailState { None, Surrendering, BeingBeaten, Grounded, InCell, TransitioningOut }
