@@ -241,8 +241,8 @@ public class JailSystem : Script
 
     private void SpawnScenarioPeds()
     {
-        GTA.Model pedModel = new GTA.Model(PedHash.Cop01SMY);
-        GTA.Model civModel = new GTA.Model((PedHash)1328415626);
+        Model pedModel = new Model(PedHash.Cop01SMY);
+        Model civModel = new Model((PedHash)1328415626);
 
         pedModel.Request(1000);
         civModel.Request(1000);
@@ -295,7 +295,7 @@ public class JailSystem : Script
         // Weapons are removed before the teleport so the player arrives in the cell unarmed.
         Function.Call(Hash.REMOVE_ALL_PED_WEAPONS, player, true);
 
-        GTA.Model pedModel = new GTA.Model(_activeJail.CopModel);
+        Model pedModel = new Model(_activeJail.CopModel);
         pedModel.Request(1000);
 
         SafeTeleport(player, _activeJail.CellPos, 180f);
@@ -330,7 +330,7 @@ public class JailSystem : Script
 
         // Bail needs at least $500, otherwise the key press does nothing. Because the expiry check
         // is the else branch, release starts at most once per tick.
-        if (Game.IsControlJustPressed(GTA.Control.Context) && Game.Player.Money >= 500)
+        if (Game.IsControlJustPressed(Control.Context) && Game.Player.Money >= 500)
         {
             Game.Player.Money -= 500;
             StartRelease();
