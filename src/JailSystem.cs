@@ -182,7 +182,7 @@ public class JailSystem : Script
 
         if (_beatingActive)
         {
-            bool playerDamaged = false;
+            bool playerInterfered = false;
             // The civilian is included, so hitting or aiming at the victim also sets off the cops.
             Ped[] involved = new Ped[] { _scenCop1, _scenCop2, _scenCop3, _scenCiv };
 
@@ -190,7 +190,7 @@ public class JailSystem : Script
             {
                 if (ped != null && ped.Exists() && (ped.HasBeenDamagedBy(player) || Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player, ped.Handle)))
                 {
-                    playerDamaged = true;
+                    playerInterfered = true;
                     break;
                 }
             }
@@ -199,7 +199,7 @@ public class JailSystem : Script
 
             // Detection happens only once per scenario: getting within 12 m, or damaging or aiming
             // at anyone involved.
-            if (!_playerDetected && (distToEvent < 12.0f || playerDamaged))
+            if (!_playerDetected && (distToEvent < 12.0f || playerInterfered))
             {
                 _playerDetected = true;
                 Game.Player.Wanted.SetWantedLevel(2, true);
@@ -372,13 +372,13 @@ public class JailSystem : Script
         _currentState = JailState.None;
     }
 
-    private void SafeTeleport(Ped ped, Vector3 pos, float h)
+    private void SafeTeleport(Ped ped, Vector3 pos, float heading)
     {
         ped.IsPositionFrozen = true;
         // The ped is lifted 0.5 m and stays frozen until the floor's collision has loaded, so it
         // does not drop through it.
         ped.Position = pos + new Vector3(0, 0, 0.5f);
-        ped.Heading = h;
+        ped.Heading = heading;
         Function.Call(Hash.REQUEST_COLLISION_AT_COORD, pos.X, pos.Y, pos.Z);
         while (!Function.Call<bool>(Hash.HAS_COLLISION_LOADED_AROUND_ENTITY, ped))
         {
